@@ -1,0 +1,4 @@
+namespace TdxBanlv
+{
+    public delegate void UpdateState();
+}

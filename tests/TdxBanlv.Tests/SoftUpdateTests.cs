@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace TdxBanlv.Tests
+{
+    public class SoftUpdateTests
+    {
+        /// <summary>
+        /// Stands for the program's UI thread: what a download posts back waits here until the test runs it.
+        /// </summary>
+        class PostedQueue : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                Posted.Add(() => d(state));
+            }
+        }
+
+        [Fact]
+        public void DownloadsLandInProgramFolderAndReportFinish()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            string source = Path.Combine(dir, "source.dat");
+            File.WriteAllBytes(source, new byte[200000]);
+            string url = new Uri(source).AbsoluteUri;
+            var soft = new SoftUpdate(dir, "TdxBanlv");
+            int finished = 0;
+            soft.UpdateFinish += () => finished++;
+            var ui = new PostedQueue();
+            var old = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(ui);
+            Action<Action, string, string> download = (start, name, zipName) =>
+            {
+                CommonMethod.autostep = 0;
+                int before = finished;
+                start();
+                Action next;
+                while (finished == before && ui.Posted.TryTake(out next, TimeSpan.FromSeconds(20)))
+                    next();
+                Assert.Equal(before + 1, finished);
+                Assert.Equal(100, CommonMethod.autostep);
+                Assert.Equal(200000, new FileInfo(Path.Combine(dir, name)).Length);
+                Assert.Equal(zipName, soft.FinalZipName);
+            };
+            try
+            {
+                download(() => soft.Update(url), "Update_HisData.zip", dir + "\\Update_HisData.zip");
+                download(() => soft.Update(url, "other.zip"), "other.zip", dir + "\\Update_HisData.zip");
+                download(() => soft.UpdateJJ(url), "Update_Lhdata.zip", dir + "\\Update_Lhdata.zip");
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(old);
+            }
+        }
+    }
+}
