@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Management;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -71,6 +74,36 @@ namespace TdxBanlv.Tests
                 other.Join();
             }
             Assert.Equal(new[] { "FrmIndex" }, CloseForms(Main));
+        }
+
+        [Fact]
+        public void CheckUpdateLoadStartsUpdaterElseRefusesMissingOrAlteredOne()
+        {
+            Func<List<string>> check = () =>
+            {
+                bool result = false;
+                List<string> seen = CloseForms(() => result = Program.checkUpdateLoad());
+                Assert.True(result);
+                return seen;
+            };
+            string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TdxAutoUpdater.exe");
+            using (var server = new UpdateServer())
+            {
+                server.Xml = "<item><version>1.0.0.1</version></item>";
+                Assert.Empty(check());
+                string cpu = new ManagementClass("Win32_Processor").GetInstances().Cast<ManagementObject>().First()["ProcessorId"].ToString();
+                string mac = NetworkInterface.GetAllNetworkInterfaces()
+                    .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
+                    .Select(n => n.GetPhysicalAddress().ToString()).DefaultIfEmpty(" ").First();
+                Assert.Equal(cpu + mac, Program.UserID);
+
+                File.Move(updater, updater + ".away");
+                try { Assert.Equal(new[] { "MessageBoxForm" }, check()); }
+                finally { File.Move(updater + ".away", updater); }
+
+                server.Xml = "<item><version>1.0.0.0</version></item>";
+                Assert.Equal(new[] { "MessageBoxForm" }, check());
+            }
         }
 
         [Fact]

@@ -58,5 +58,29 @@ namespace TdxBanlv.Tests
                 SynchronizationContext.SetSynchronizationContext(old);
             }
         }
+
+        [Fact]
+        public void IsUpdateComparesServerVersionAndFillsDataUrls()
+        {
+            using (var server = new UpdateServer())
+            {
+                server.Xml = "<item><version>1.0.0.1</version><dataurl>d{0}</dataurl>"
+                    + "<jjurl>j{0}/{1}</jjurl><wpurl>w{0}/{1}</wpurl></item>";
+                var soft = new SoftUpdate();
+                Assert.True(soft.IsUpdate);
+                Assert.Equal("1.0.0.1", soft.NewVerson);
+                DateTime day = DateTime.Now;
+                while (day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday)
+                    day = day.AddDays(-1);
+                Assert.Equal("j" + day.ToString("yyyyMM") + "/" + day.ToString("yyyyMMdd"), SoftUpdate.Jjurl);
+                Assert.Equal("w" + day.ToString("yyyyMM") + "/" + day.ToString("yyyyMMdd"), SoftUpdate.Wpurl);
+                Assert.Equal("d" + DateTime.Now.ToString("yyyyMM"), SoftUpdate.LsJJData);
+
+                server.Xml = "<item><version>1.0.0.0</version></item>";
+                Assert.False(soft.IsUpdate);
+            }
+            SoftUpdate.tdupdateurl = "http://127.0.0.1:1";
+            Assert.ThrowsAny<Exception>(() => new SoftUpdate().IsUpdate);
+        }
     }
 }
