@@ -167,7 +167,10 @@ namespace TdxBanlv
         {
             (sender as WebClient).Dispose();
             if (e.Error != null)
-                throw e.Error;
+            {
+                MessageBox.Show(e.Error.Message);
+                return;
+            }
             isFinish();
         }
         void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
@@ -187,7 +190,9 @@ namespace TdxBanlv
                 Stream file = wc.OpenRead(tdupdateurl + "/updates/tdxupdate.xml");
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.XmlResolver = null;
-                xDoc.Load(file);
+                using (wc)
+                using (file)
+                    xDoc.Load(file);
                 XmlNode Node = xDoc.SelectSingleNode("item");
                 int week = Convert.ToInt32(DateTime.Now.DayOfWeek.ToString("d"));
                 int cc = 0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -52,6 +53,17 @@ namespace TdxBanlv.Tests
                 download(() => soft.Update(url), "Update_HisData.zip", dir + "\\Update_HisData.zip");
                 download(() => soft.Update(url, "other.zip"), "other.zip", dir + "\\Update_HisData.zip");
                 download(() => soft.UpdateJJ(url), "Update_Lhdata.zip", dir + "\\Update_Lhdata.zip");
+
+                List<string> shown = new List<string>();
+                using (var server = new UpdateServer())
+                {
+                    soft.UpdateJJ(SoftUpdate.tdupdateurl + "/missing.zip");
+                    Action failed;
+                    while (shown.Count == 0 && ui.Posted.TryTake(out failed, TimeSpan.FromSeconds(20)))
+                        shown = ProgramTests.CloseForms(failed);
+                }
+                Assert.Equal(new[] { "MessageBoxForm" }, shown);
+                Assert.Equal(3, finished);
             }
             finally
             {
