@@ -113,9 +113,9 @@ namespace TdxBanlv
                 string filename = "Update_HisData.zip";
                 filename = Path.GetDirectoryName(loadFile) + "\\" + filename;
                 FinalZipName = filename;
-                wc.DownloadFileAsync(new Uri(path), filename);
                 wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                 wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadFileCompleted);
+                wc.DownloadFileAsync(new Uri(path), filename);
             }
             catch
             {
@@ -133,9 +133,9 @@ namespace TdxBanlv
             {
                 WebClient wc = new WebClient();
                 filename = Path.GetDirectoryName(loadFile) + "\\" + filename;
-                wc.DownloadFileAsync(new Uri(path), filename);
                 wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                 wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadFileCompleted);
+                wc.DownloadFileAsync(new Uri(path), filename);
             }
             catch
             {
@@ -154,9 +154,9 @@ namespace TdxBanlv
                 string filename = "Update_Lhdata.zip";
                 filename = Path.GetDirectoryName(loadFile) + "\\" + filename;
                 FinalZipName = filename;
-                wc.DownloadFileAsync(new Uri(path), filename);
                 wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                 wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadFileCompleted);
+                wc.DownloadFileAsync(new Uri(path), filename);
             }
             catch
             {
