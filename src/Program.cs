@@ -74,9 +74,8 @@ namespace TdxBanlv
         /// </summary>
         public static bool checkUpdateLoad()
         {
-            string CPU_ID = "unknow";
-            CPU_ID = Cpuid();
-            if (Cpuid() == "unknow")
+            string CPU_ID = Cpuid();
+            if (CPU_ID == "unknow")
             {
                 MessageBox.Show("客户端异常,请联系客服处理");
                 return true;
@@ -84,7 +83,7 @@ namespace TdxBanlv
             else
             {
                 string macID = macid();
-                UserID = CPU_ID + macID.Replace(":",""); ;
+                UserID = CPU_ID + macID.Replace(":","");
                 bool isUpdate = false;
                 SoftUpdate soft = new SoftUpdate(Application.StartupPath, "TdxBanlv");
 
@@ -158,7 +157,7 @@ namespace TdxBanlv
             }
             return localIPadrs;
         }
-        #region 3.获取硬件唯一编码
+        #region 获取硬件唯一编码
         /// <summary>
         /// 取得设备硬盘的型号
         /// </summary>
@@ -184,9 +183,6 @@ namespace TdxBanlv
             {
                 return "unknow";
             }
-            finally
-            {
-            }
         }
 
         private static string GetTotalPhysicalMemory()
@@ -207,9 +203,6 @@ namespace TdxBanlv
             catch
             {
                 return "unknow";
-            }
-            finally
-            {
             }
         }
 
@@ -237,9 +230,6 @@ namespace TdxBanlv
             {
                 return "unknow";
             }
-            finally
-            {
-            }
         }
 
         /// <summary>
@@ -261,7 +251,7 @@ namespace TdxBanlv
                 }
                 mo.Dispose();
             }
-            return mac.ToString();
+            return mac;
         }
 
         #endregion
