@@ -96,7 +96,7 @@ namespace TdxBanlv
         /// <summary>
         /// 报告结束，调用事件
         /// </summary>
-        private void isFinish()
+        private void ReportFinish()
         {
             if (UpdateFinish != null)
                 UpdateFinish.Invoke();
@@ -171,7 +171,7 @@ namespace TdxBanlv
                 MessageBox.Show(e.Error.Message);
                 return;
             }
-            isFinish();
+            ReportFinish();
         }
         void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
@@ -194,12 +194,12 @@ namespace TdxBanlv
                 using (file)
                     xDoc.Load(file);
                 XmlNode Node = xDoc.SelectSingleNode("item");
-                int week = Convert.ToInt32(DateTime.Now.DayOfWeek.ToString("d"));
-                int cc = 0;
-                if (week == 6)
-                    cc = -1;
-                else if (week == 0)
-                    cc = -2;
+                DayOfWeek week = DateTime.Now.DayOfWeek;
+                int weekdayOffset = 0;
+                if (week == DayOfWeek.Saturday)
+                    weekdayOffset = -1;
+                else if (week == DayOfWeek.Sunday)
+                    weekdayOffset = -2;
                 foreach (XmlNode xNode in Node)
                 {
                     if (xNode.Name == "version")
@@ -211,9 +211,9 @@ namespace TdxBanlv
                     else if (xNode.Name == "lkurl")
                         Spurl = xNode.InnerText;
                     else if (xNode.Name == "jjurl")
-                        Jjurl = string.Format(xNode.InnerText, DateTime.Now.AddDays(cc).ToString("yyyyMM"), DateTime.Now.AddDays(cc).ToString("yyyyMMdd"));
+                        Jjurl = string.Format(xNode.InnerText, DateTime.Now.AddDays(weekdayOffset).ToString("yyyyMM"), DateTime.Now.AddDays(weekdayOffset).ToString("yyyyMMdd"));
                     else if (xNode.Name == "wpurl")
-                        Wpurl = string.Format(xNode.InnerText, DateTime.Now.AddDays(cc).ToString("yyyyMM"), DateTime.Now.AddDays(cc).ToString("yyyyMMdd"));
+                        Wpurl = string.Format(xNode.InnerText, DateTime.Now.AddDays(weekdayOffset).ToString("yyyyMM"), DateTime.Now.AddDays(weekdayOffset).ToString("yyyyMMdd"));
                     else if (xNode.Name == "skrurl")
                         Skrurl = xNode.InnerText;
                     else if (xNode.Name == "kongjjurl")
@@ -221,10 +221,8 @@ namespace TdxBanlv
                     else if (xNode.Name == "kongwpurl")
                         Kongwpurl = xNode.InnerText;
                 }
-                Version newVersion;
-                Version oldVersion;
-                newVersion = new Version(newVerson);
-                oldVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                Version newVersion = new Version(newVerson);
+                Version oldVersion = Assembly.GetExecutingAssembly().GetName().Version;
                 int result = oldVersion.CompareTo(newVersion);
                 if (result >= 0)
                     isUpdate = false;
